@@ -24,7 +24,7 @@ sealed class UnlockDialog : Form
         Text = "FerryFS – Encrypted drive";
         // A missing or unreadable process path leaves the default form icon; only these two
         // exception types are swallowed.
-        try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!); }
+        try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
         catch (Exception ex) when (ex is ArgumentException or System.IO.FileNotFoundException) { }
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
