@@ -20,15 +20,19 @@ static class Service
         return 0;
     }
 
-    /// <summary>One connection at a time; one that fails is logged and serving goes on.</summary>
+    /// <summary>
+    /// One connection at a time, on one server stream, so the socket stays open between them; a
+    /// connection that fails is logged and serving goes on.
+    /// </summary>
     static async Task Serve(MountManager mgr, Action<string> log, CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        using var pipe = new NamedPipeServerStream(ServicePipe.Name, PipeDirection.InOut, 1);
+        while (true)
         {
+            try { await pipe.WaitForConnectionAsync(ct); }
+            catch (OperationCanceledException) { return; }
             try
             {
-                using var pipe = new NamedPipeServerStream(ServicePipe.Name, PipeDirection.InOut, 1);
-                await pipe.WaitForConnectionAsync(ct);
                 var (r, w) = (new BinaryReader(pipe), new BinaryWriter(pipe));
                 switch (r.ReadString())
                 {
@@ -42,8 +46,8 @@ static class Service
                         break;
                 }
             }
-            catch (Exception ex) when (!ct.IsCancellationRequested) { log("pipe: " + ex.Message); }
-            catch (OperationCanceledException) { }
+            catch (Exception ex) { log("pipe: " + ex.Message); }
+            pipe.Disconnect();
         }
     }
 }
