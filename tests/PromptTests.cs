@@ -25,6 +25,7 @@ sealed class RunningService : IDisposable
         var start = new ProcessStartInfo("dotnet", $"\"{Repo("src/bin/Debug/net10.0/FerryFS.dll")}\" --service") { UseShellExecute = false };
         start.EnvironmentVariables["FERRYFS_DRIVES"] = DrivesFile;
         _process = Process.Start(start)!;
+        ServicePipe.QueryLocked(10000);     // waits until it answers
     }
 
     public void Dispose()
@@ -41,7 +42,7 @@ public class PromptTests
     public void PipeAnswersWrongAndError()
     {
         using var service = new RunningService();
-        Assert.Equal(new[] { "a", "b" }, ServicePipe.QueryLocked(10000).Select(v => v.Id));
+        Assert.Equal(new[] { "a", "b" }, ServicePipe.QueryLocked(3000).Select(v => v.Id));
         Assert.Equal("WRONG", ServicePipe.SendUnlock("a", "nope", false));
         Assert.StartsWith("ERROR ", ServicePipe.SendUnlock("c", "pw1", false));
         Assert.Equal("OK", ServicePipe.SendUnlock("a", "pw1", false));
@@ -54,7 +55,6 @@ public class PromptTests
     public void PromptAsksForEachLockedDriveInTurn()
     {
         using var service = new RunningService();
-        ServicePipe.QueryLocked(10000);
         var seen = new List<string>();
         using var driver = new DialogDriver(
             dlg =>
@@ -84,7 +84,6 @@ public class PromptTests
     public void AskIsTrueWhenTheServiceTakesTheKey()
     {
         using var service = new RunningService();
-        ServicePipe.QueryLocked(10000);
         using var owner = new Form();
         using var driver = new DialogDriver(dlg => { Find<TextBox>(dlg).Text = "pw2"; Click(dlg, "Unlock"); });
         Assert.True(UnlockDialog.Ask(owner, new LockedVolume { Id = "b", Name = "Photos" }));
