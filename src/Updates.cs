@@ -149,8 +149,9 @@ static class Updates
             await using (var dst = File.Create(path)) await src.CopyToAsync(dst, ct);
         }
         {
-            await using var dst = File.OpenRead(path);
-            var hash = await SHA256.HashDataAsync(dst, ct);
+            byte[] hash;
+            // Closed before the check, so a mismatched file can be deleted (Windows refuses an open one).
+            await using (var dst = File.OpenRead(path)) hash = await SHA256.HashDataAsync(dst, ct);
             if (!Convert.ToHexString(hash).Equals(pinned, StringComparison.OrdinalIgnoreCase))
             {
                 // The mismatched file is removed so it cannot be run later from the temp folder.
