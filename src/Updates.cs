@@ -60,7 +60,7 @@ sealed class UpdateInfo
     /// </summary>
     public List<ReleaseChanges> ChangesSinceThis
         => Changes is { Count: > 0 } c
-            ? c.Where(c => IsNewerThanThis(c.Version) && c.Items is { Count: > 0 }).ToList()
+            ? c.Where(release => IsNewerThanThis(release.Version) && release.Items is { Count: > 0 }).ToList()
             : !string.IsNullOrWhiteSpace(Notes) ? new() { new() { Version = Version, Items = [Notes.Trim()] } } : new();
     /// <summary>
     /// An unparsable version on either side counts as not newer. Versions compare field by field,
