@@ -134,10 +134,9 @@ static class Updates
     {
         if (info.Url is not { } url || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("update.json has no https installer address.");
-        var pinned = info.Sha256;
         // 64 is the hex length of a 32-byte SHA-256. Only the length is checked here; a value that
         // is not hex simply fails the comparison below.
-        if (pinned is not { Length: 64 })
+        if (info.Sha256 is not { Length: 64 } pinned)
             throw new InvalidDataException("update.json has no SHA-256 for the installer.");
         // One file per release version.
         var path = Path.Combine(Path.GetTempPath(), $"FerryFS-Setup-{info.Version}.exe");
